@@ -1,0 +1,9 @@
+namespace valmetra.Standard.Base.Enums
+{
+    public enum ObjectType
+    {
+        ADRESSE,
+        PROJEKT,
+        AUFGABE
+    }
+}
