@@ -375,6 +375,8 @@ namespace valmetra.SignalR.Client
                 _hubConnectionGeneral.On<ObjectType, int, Guid, int>("ObjectLocked", ObjectLockedEvent);
                 _hubConnectionGeneral.On<ObjectType, int, Guid>("ObjectLockRemoved", ObjectLockRemovedEvent);
                 _hubConnectionGeneral.On<int>("KommtGehtAnwesenheitChangend", KommtGehtAnwesenheitChangend);
+                _hubConnectionGeneral.On<ChatMessage, int>("ChatDirectMessage", IncommingDirectMessage);
+                _hubConnectionGeneral.On<int, ChatOnlineState>("ChatOnlineStateChangend", IncommingOnlineStateChangend);
             }
             if(_hubConnectionServices != null)
             {
