@@ -134,7 +134,7 @@ namespace valmetra.SignalR.Client
             {
                 // Handlers are unsubscribed and references dropped before the hubs are rebuilt, so
                 // a Closed event from an abandoned connection can no longer mark the client
-                // disconnected. Only the general and service hubs are released here.
+                // disconnected.
                 KillHubConnection();
 
                 //Hubs erstellen
@@ -222,6 +222,11 @@ namespace valmetra.SignalR.Client
                 if (_hubConnectionServices != null)
                 {
                     await _hubConnectionServices.StopAsync();
+                }
+
+                if (_hubConnectionDiagnostics != null)
+                {
+                    await _hubConnectionDiagnostics.StopAsync();
                 }
 
                 KillHubConnection();
@@ -359,6 +364,12 @@ namespace valmetra.SignalR.Client
             {
                 _hubConnectionServices.Closed -= HubConnectionClosed;
                 _hubConnectionServices = null;
+            }
+
+            if(_hubConnectionDiagnostics != null)
+            {
+                _hubConnectionDiagnostics.Closed -= HubConnectionClosed;
+                _hubConnectionDiagnostics = null;
             }
         }
 
