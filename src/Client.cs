@@ -5,6 +5,7 @@ using System.Collections.Generic;
 using System.Threading;
 using System.Threading.Tasks;
 using Microsoft.AspNetCore.SignalR.Client;
+using Microsoft.Extensions.Logging;
 using valmetra.Standard.Api.Client;
 using valmetra.Standard.Base.Enums;
 using valmetra.Standard.Global.Chat;
@@ -199,7 +200,7 @@ namespace valmetra.SignalR.Client
 
         private void Log(object any)
         {
-            
+            ((ILoggingBuilder)any).AddConsole();
         }
 
         /// <summary>
