@@ -288,9 +288,7 @@ namespace valmetra.SignalR.Client
             }
             catch (Exception ex)
             {
-                // The operation name reported here is PersonalObjectAssign, not this method's
-                // name.
-                Error?.Invoke(this, nameof(PersonalObjectAssign), "Exception @ PublishKommtGehtStatusChange()", ex);
+                Error?.Invoke(this, nameof(PublishKommtGehtStatusChange), "Exception @ PublishKommtGehtStatusChange()", ex);
                 if (ThrowExceptions)
                     throw;
             }
@@ -319,8 +317,7 @@ namespace valmetra.SignalR.Client
             }
             catch (Exception ex)
             {
-                // The operation name and message reported here are those of ObjectLocked.
-                Error?.Invoke(this, nameof(ObjectLocked), "Exception @ ObjectLocked()", ex);
+                Error?.Invoke(this, nameof(ObjectLockRemoved), "Exception @ ObjectLockRemoved()", ex);
                 if (ThrowExceptions)
                     throw;
             }
