@@ -20,7 +20,7 @@ namespace valmetra.SignalR.Client.Example
         {
             var client = new Client(args[0], args[1], args[2], ApiClient.LoginLevel.USER, new List<SignalRHubType> { SignalRHubType.GENERAL_NOTIFICATION });
 
-            var change = new EntityChangendInfo { Type = ObjectType.PROJEKT, Code = Environment.ProcessId, Id = Guid.NewGuid() };
+            var changes = new List<EntityChangendInfo> { new EntityChangendInfo { Type = ObjectType.PROJEKT, Code = Environment.ProcessId, Id = Guid.NewGuid() } };
 
             client.Error += (sender, operation, message, ex) => Console.WriteLine($"Error @ {operation}: {message} {ex?.Message}");
             // The change is published once connected, and again for each user that comes online later.
@@ -28,9 +28,9 @@ namespace valmetra.SignalR.Client.Example
             {
                 Console.WriteLine($"Connected: {connected}");
                 if (connected)
-                    client.PublishChange(new List<EntityChangendInfo> { change });
+                    client.PublishChange(changes);
             };
-            client.IncommingEntitiesChangend += (sender, changes) => changes.ForEach(c => Console.WriteLine($"EntitiesChangend: {c.Type} {c.Code} {c.Id}"));
+            client.IncommingEntitiesChangend += (sender, incomming) => incomming.ForEach(c => Console.WriteLine($"EntitiesChangend: {c.Type} {c.Code} {c.Id}"));
             client.IncommingPersonalObjectAssignInfo += (sender, info) => Console.WriteLine($"PersonalObjectAssign: {info.Type} {info.Code} {info.Id}");
             client.IncommingKommtGehtAnwesenheitChangend += (sender, benutzerCode) => Console.WriteLine($"KommtGehtAnwesenheitChangend: {benutzerCode}");
             client.IncommingObjectLocked += (sender, type, code, id, benutzerCode) => Console.WriteLine($"ObjectLocked: {type} {code} {id} by {benutzerCode}");
@@ -39,7 +39,7 @@ namespace valmetra.SignalR.Client.Example
             {
                 Console.WriteLine($"ChatOnlineState: {benutzerCode} {state}");
                 if (state == ChatOnlineState.ONLINE)
-                    client.PublishChange(new List<EntityChangendInfo> { change });
+                    client.PublishChange(changes);
             };
             client.ChatIncommingDirectMessage += (sender, message, benutzerCode) => Console.WriteLine($"Chat from {message.FromBenutzerCode}: {message.Text}");
 

@@ -40,6 +40,7 @@ namespace valmetra.BackendServer
             var settings = app.Configuration.GetSection("Backend");
             var key = new SymmetricSecurityKey(Encoding.UTF8.GetBytes(settings["SigningKey"]));
             var tokens = new JwtSecurityTokenHandler();
+            var validation = new TokenValidationParameters { ValidateIssuer = false, ValidateAudience = false, IssuerSigningKey = key };
 
             app.MapPost("/api/login", (LoginRequest request) =>
             {
@@ -68,7 +69,6 @@ namespace valmetra.BackendServer
                 {
                     try
                     {
-                        var validation = new TokenValidationParameters { ValidateIssuer = false, ValidateAudience = false, IssuerSigningKey = key };
                         context.User = tokens.ValidateToken(context.Request.Query["token"], validation, out _);
                     }
                     catch (Exception)
