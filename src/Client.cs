@@ -36,10 +36,11 @@ namespace valmetra.SignalR.Client
             {
                 // A missing token, or one that fails ApiClient.TokenIsValid with 120 as its
                 // argument, triggers a fresh login. The wait is synchronous and blocks the calling
-                // thread until the login finishes. If the login fails, _token keeps its old value,
-                // which may be null.
+                // thread until the login finishes; the login runs on the thread pool, so it does not
+                // wait for the caller's synchronization context. If the login fails, _token keeps
+                // its old value, which may be null.
                 if(_token == null || !ApiClient.TokenIsValid(_token, 120))
-                    GetToken().GetAwaiter().GetResult();
+                    Task.Run(GetToken).GetAwaiter().GetResult();
 
                 return _token;
             }

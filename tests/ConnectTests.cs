@@ -1,7 +1,9 @@
 #region
 
+using System;
 using System.Collections.Generic;
 using System.Net.Http;
+using System.Threading;
 using System.Threading.Tasks;
 using valmetra.Standard.Api.Client;
 using valmetra.Standard.Global.SignalR;
@@ -35,6 +37,31 @@ namespace valmetra.SignalR.Client.Tests
             Assert.True(client.Connected);
             Assert.True(client.Active);
             Assert.Equal(new[] { true }, states);
+        }
+
+        [Fact]
+        public void ConnectReturnsOnAThreadWithASynchronizationContext()
+        {
+            var client = NewClient(Server, "anna", "anna-hash", ApiClient.LoginLevel.USER, SignalRHubType.GENERAL_NOTIFICATION);
+            var caller = new Thread(() =>
+            {
+                SynchronizationContext.SetSynchronizationContext(new BusyContext());
+                client.Connect();
+            });
+
+            caller.Start();
+
+            Assert.True(caller.Join(TimeSpan.FromSeconds(15)));
+        }
+
+        /// <summary>
+        /// The context of a UI thread that stays busy: what is posted to it never runs.
+        /// </summary>
+        private class BusyContext : SynchronizationContext
+        {
+            public override void Post(SendOrPostCallback d, object state)
+            {
+            }
         }
 
         [Fact]
