@@ -22,6 +22,9 @@ namespace valmetra.SignalR.Client
 
         private HubConnection _hubConnectionServices;
         private HubConnection _hubConnectionDiagnostics;
+        private Func<Exception, Task> _hubConnectionGeneralClosed;
+        private Func<Exception, Task> _hubConnectionServicesClosed;
+        private Func<Exception, Task> _hubConnectionDiagnosticsClosed;
         private string _connectionIdGeneralNotification;
         private string _connectionIdServices;
         private string _connectionIdDiagnostics;
@@ -134,8 +137,8 @@ namespace valmetra.SignalR.Client
         {
             try
             {
-                // Handlers are unsubscribed and references dropped before the hubs are rebuilt, so
-                // a Closed event from an abandoned connection can no longer mark the client
+                // Handlers are unsubscribed and the old connections released before the hubs are
+                // rebuilt, so a Closed event from an old connection can no longer mark the client
                 // disconnected.
                 KillHubConnection();
 
@@ -353,21 +356,24 @@ namespace valmetra.SignalR.Client
         {
             if(_hubConnectionGeneral != null)
             {
-                // The lambda added in InitHubConnection is a different delegate from
-                // HubConnectionClosed, so removing HubConnectionClosed here has no effect on it.
-                _hubConnectionGeneral.Closed -= HubConnectionClosed;
+                // The Closed lambda kept by InitHubConnection is removed before the old connection
+                // is released, so its close does not reach this client.
+                _hubConnectionGeneral.Closed -= _hubConnectionGeneralClosed;
+                _ = _hubConnectionGeneral.DisposeAsync();
                 _hubConnectionGeneral = null;
             }
 
             if(_hubConnectionServices != null)
             {
-                _hubConnectionServices.Closed -= HubConnectionClosed;
+                _hubConnectionServices.Closed -= _hubConnectionServicesClosed;
+                _ = _hubConnectionServices.DisposeAsync();
                 _hubConnectionServices = null;
             }
 
             if(_hubConnectionDiagnostics != null)
             {
-                _hubConnectionDiagnostics.Closed -= HubConnectionClosed;
+                _hubConnectionDiagnostics.Closed -= _hubConnectionDiagnosticsClosed;
+                _ = _hubConnectionDiagnostics.DisposeAsync();
                 _hubConnectionDiagnostics = null;
             }
         }
@@ -376,8 +382,9 @@ namespace valmetra.SignalR.Client
         {
             if(_hubConnectionGeneral != null)
             {
-                // Each Closed subscription wraps the handler in a lambda tagged with the hub type.
-                _hubConnectionGeneral.Closed += ex => InternalHubConnectionClosed(SignalRHubType.GENERAL_NOTIFICATION, ex);
+                // Each Closed subscription wraps the handler in a lambda tagged with the hub type,
+                // kept so that KillHubConnection can remove it.
+                _hubConnectionGeneral.Closed += _hubConnectionGeneralClosed = ex => InternalHubConnectionClosed(SignalRHubType.GENERAL_NOTIFICATION, ex);
 
                 _hubConnectionGeneral.On<string>("SetConnectionId", SetConnectionId_GeneralNotifcation);
                 _hubConnectionGeneral.On<PersonalObjectAssignInfo>("PersonalObjectAssign", PersonalObjectAssignEvent);
@@ -390,13 +397,13 @@ namespace valmetra.SignalR.Client
             }
             if(_hubConnectionServices != null)
             {
-                _hubConnectionServices.Closed += ex => InternalHubConnectionClosed(SignalRHubType.SERVICE, ex);
+                _hubConnectionServices.Closed += _hubConnectionServicesClosed = ex => InternalHubConnectionClosed(SignalRHubType.SERVICE, ex);
 
                 _hubConnectionServices.On<string>("SetConnectionId", SetConnectionId_Services);
             }
             if (_hubConnectionDiagnostics != null)
             {
-                _hubConnectionDiagnostics.Closed += ex => InternalHubConnectionClosed(SignalRHubType.DIAGNOSTICS, ex);
+                _hubConnectionDiagnostics.Closed += _hubConnectionDiagnosticsClosed = ex => InternalHubConnectionClosed(SignalRHubType.DIAGNOSTICS, ex);
 
                 _hubConnectionDiagnostics.On<string>("SetConnectionId", SetConnectionId_Diagnostics);
                 _hubConnectionDiagnostics.On<IEnumerable<DiagnosticAction>>("ReportAction", IncommingReportDiagnosticActions);

@@ -75,6 +75,25 @@ namespace valmetra.SignalR.Client.Tests
         }
 
         [Fact]
+        public async Task ConnectAgainReplacesTheOldConnection()
+        {
+            var anna = await Connected(Server, "anna", SignalRHubType.GENERAL_NOTIFICATION);
+            var bernd = await Connected(Server, "bernd", SignalRHubType.GENERAL_NOTIFICATION);
+            var arrivals = 0;
+            var states = new List<bool>();
+            anna.IncommingEntitiesChangend += (sender, changes) => arrivals++;
+            anna.ConnectionStateChangend += (sender, connected) => states.Add(connected);
+
+            await anna.Connect();
+            await Task.Delay(500);
+            bernd.PublishChange(new List<EntityChangendInfo> { new EntityChangendInfo { Type = ObjectType.PROJEKT, Code = 2, Id = Guid.NewGuid() } });
+            await Task.Delay(500);
+
+            Assert.Equal(1, arrivals);
+            Assert.Empty(states);
+        }
+
+        [Fact]
         public async Task ServiceLogsInWithItsApiToken()
         {
             var service = NewClient(Server, "importer", "importer-token", ApiClient.LoginLevel.SERVICE, SignalRHubType.SERVICE);
