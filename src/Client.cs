@@ -90,6 +90,7 @@ namespace valmetra.SignalR.Client
         
         private int _reconnectWaitTime = 100;
         private bool _connected = false;
+        private bool _reconnecting = false;
         private Task _reconnectTask;
 
         public Client(string url, string usernameOrServiceName, string passwordHashOrApiToken, ApiClient.LoginLevel mode, List<SignalRHubType> hubs)
@@ -197,7 +198,8 @@ namespace valmetra.SignalR.Client
             catch (Exception ex)
             {
                 Error?.Invoke(this, nameof(Connect), "Exception @ Connect", ex);
-                if (ThrowExceptions)
+                // Reconnect needs the exception as well, to lengthen its wait.
+                if (ThrowExceptions || _reconnecting)
                     throw;
             }
         }
@@ -438,6 +440,7 @@ namespace valmetra.SignalR.Client
         {
             try
             {
+                _reconnecting = true;
                 await Connect();
             }
             catch
@@ -445,6 +448,7 @@ namespace valmetra.SignalR.Client
                 if(_reconnectWaitTime<60000)
                     _reconnectWaitTime += 5000;
             }
+            _reconnecting = false;
         }
 
         private Task InternalHubConnectionClosed(SignalRHubType hubType, Exception obj)

@@ -53,10 +53,16 @@ namespace valmetra.SignalR.Client.Tests
             var anna = await Connected(server, "anna", SignalRHubType.GENERAL_NOTIFICATION);
             var closed = new TaskCompletionSource<SignalRHubType>();
             var error = new TaskCompletionSource<string>();
+            var connectErrors = 0;
             var states = new List<bool>();
             var connectedAgain = new TaskCompletionSource<bool>();
             anna.OnHubConnectionClosed += (sender, hub, ex) => closed.TrySetResult(hub);
-            anna.Error += (sender, operation, message, ex) => error.TrySetResult(message);
+            anna.Error += (sender, operation, message, ex) =>
+            {
+                error.TrySetResult(message);
+                if (operation == "Connect")
+                    connectErrors++;
+            };
             anna.ConnectionStateChangend += (sender, connected) =>
             {
                 states.Add(connected);
@@ -68,6 +74,9 @@ namespace valmetra.SignalR.Client.Tests
             Assert.Equal(SignalRHubType.GENERAL_NOTIFICATION, await Arrived(closed));
             Assert.Equal("Connection has Closed", await Arrived(error));
             Assert.False(anna.Connected);
+            // A failed reconnect waits 5 s before the next one.
+            await Task.Delay(2000);
+            Assert.InRange(connectErrors, 0, 1);
 
             await server.InitializeAsync();
             await Arrived(connectedAgain);
