@@ -204,9 +204,9 @@ namespace valmetra.SignalR.Client
             }
         }
 
-        private void Log(object any)
+        private void Log(ILoggingBuilder logging)
         {
-            ((ILoggingBuilder)any).AddConsole();
+            logging.AddConsole();
         }
 
         /// <summary>
