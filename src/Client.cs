@@ -451,18 +451,18 @@ namespace valmetra.SignalR.Client
             _reconnecting = false;
         }
 
-        private Task InternalHubConnectionClosed(SignalRHubType hubType, Exception obj)
+        private Task InternalHubConnectionClosed(SignalRHubType hubType, Exception ex)
         {
             // The connection-state update runs on a pool thread. The returned task lets the
             // SignalR client await it, while OnHubConnectionClosed is raised synchronously first.
-            Task t = HubConnectionClosed(obj);
+            Task t = HubConnectionClosed(ex);
 
-            OnHubConnectionClosed?.Invoke(this, hubType, obj);
+            OnHubConnectionClosed?.Invoke(this, hubType, ex);
 
             return t;
         }
 
-        private Task HubConnectionClosed(Exception obj)
+        private Task HubConnectionClosed(Exception ex)
         {
             return Task.Run(() =>
             {
@@ -470,7 +470,7 @@ namespace valmetra.SignalR.Client
                 // whole client as disconnected, and the reconnect loop then rebuilds every hub.
                 Connected = false;
                 // A close while inactive, such as during Disconnect, is not reported as an error.
-                if (Active) Error?.Invoke(this, nameof(HubConnectionClosed), "Connection has Closed", obj);
+                if (Active) Error?.Invoke(this, nameof(HubConnectionClosed), "Connection has Closed", ex);
             });
             
         }
