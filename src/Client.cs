@@ -17,7 +17,7 @@ namespace valmetra.SignalR.Client
 {
     public class Client
     {
-        private ApiClient _client;
+        private ApiClient _apiClient;
         private HubConnection _hubConnectionGeneral;
 
         private HubConnection _hubConnectionServices;
@@ -351,7 +351,7 @@ namespace valmetra.SignalR.Client
         private void CreateApiClient()
         {
             // A fresh ApiClient is built from the stored credentials each time it is called.
-            _client = new ApiClient(_url, _username, _passwordHash, _applicationMode, 1, null, "0") { LegacyLogin = true };
+            _apiClient = new ApiClient(_url, _username, _passwordHash, _applicationMode, 1, null, "0") { LegacyLogin = true };
         }
 
         private void KillHubConnection()
@@ -571,7 +571,7 @@ namespace valmetra.SignalR.Client
                 // On success the token is replaced. A null result, an empty token or an exception
                 // leaves _token unchanged and returns false. Exceptions are reported through Error
                 // and never rethrown, regardless of ThrowExceptions.
-                var result = await _client.Login();
+                var result = await _apiClient.Login();
 
                 if (result != null && !String.IsNullOrEmpty(result.Token))
                 {
