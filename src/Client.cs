@@ -388,7 +388,7 @@ namespace valmetra.SignalR.Client
                 // kept so that KillHubConnection can remove it.
                 _hubConnectionGeneral.Closed += _hubConnectionGeneralClosed = ex => InternalHubConnectionClosed(SignalRHubType.GENERAL_NOTIFICATION, ex);
 
-                _hubConnectionGeneral.On<string>("SetConnectionId", SetConnectionId_GeneralNotifcation);
+                _hubConnectionGeneral.On<string>("SetConnectionId", SetConnectionId_GeneralNotification);
                 _hubConnectionGeneral.On<PersonalObjectAssignInfo>("PersonalObjectAssign", PersonalObjectAssignEvent);
                 _hubConnectionGeneral.On<List<EntityChangendInfo>>("EntitiesChangend", EntitiesChangend);
                 _hubConnectionGeneral.On<ObjectType, int, Guid, int>("ObjectLocked", ObjectLockedEvent);
@@ -474,7 +474,7 @@ namespace valmetra.SignalR.Client
             });
             
         }
-        private void SetConnectionId_GeneralNotifcation(string id)
+        private void SetConnectionId_GeneralNotification(string id)
         {
             _connectionIdGeneralNotification = id;
             // A blank id is stored but does not change the connection state.
